@@ -1115,11 +1115,9 @@ namespace midaTra
             int empresa = Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int)));
             if (empresa != 10007)
             {
-                // Once & has been removed, "&amp;" can no longer occur, so the next replace only
-                // removes the letters "amp" wherever they appear. For example, "Campo & amp"
-                // becomes "Co  ".
+                // The &amp; entity goes first, then any stray &.
+                Campo = Campo.Replace("&amp;", "");
                 Campo = Campo.Replace("&", "");
-                Campo = Campo.Replace("&amp;", "").Replace("amp", "");
             }
             else
                 Campo = Campo.Replace("&", "&amp;");
