@@ -244,9 +244,8 @@ namespace midaTra
                     int empresa = Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int)));
                     Boolean CancelarAutomatico = Convert.ToBoolean(v_appSettings.GetValue("lormero.midaTra.Assinatura.AssinaAutomaticamente", typeof(bool)));
 
-                    // gravaRetorno is declared once per pass and is not reset per row. After one
-                    // row succeeds, a later row whose signed cancel throws still reaches the
-                    // status update while the flag is true.
+                    // gravaRetorno is reset for each row, so a row whose cancel throws is not
+                    // marked even after an earlier row of the pass was.
                     bool gravaRetorno = false;
                     
                     if (transporte.oleDbConnection == null)
@@ -261,6 +260,7 @@ namespace midaTra
 
                         foreach (DataRow row in dt.Rows)
                         {
+                            gravaRetorno = false;
                             strNumeroNF = row[strColunaCancelamento].ToString();
                             strNumeroSerie = row[strColunaSerie].ToString();
                             if (!CancelarAutomatico)
@@ -350,7 +350,7 @@ namespace midaTra
                                 catch (Exception ex)
                                 {
                                     // The infCpl empty-string schema error is skipped without
-                                    // logging. gravaRetorno keeps its earlier value from the pass.
+                                    // logging. gravaRetorno stays false for this row.
                                     if (ex.Message.ToString().IndexOf("infCpl' element is") > 0 && ex.Message.ToString().IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
                                         Console.Write("");
                                     else
@@ -415,6 +415,7 @@ namespace midaTra
 
                         foreach (DataRow row in dt.Rows)
                         {
+                            gravaRetorno = false;
                             strNumeroNF = row[strColunaCancelamento].ToString();
                             strNumeroSerie = row[strColunaSerie].ToString();
                             if (!CancelarAutomatico)
