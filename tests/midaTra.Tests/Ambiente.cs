@@ -103,7 +103,7 @@ namespace midaTra.Tests
 		static string[] LinhasStub()
 		{
 			using (FileStream f = new FileStream(Path.Combine(Environment.GetEnvironmentVariable("MIDATRA_RUN") ?? "/tmp/midatra", "lormeRoNFe.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-				return new StreamReader(f).ReadToEnd().Split('\n');
+				return new StreamReader(f).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		/// <summary>Lines the stand-in printed since the test began.</summary>
