@@ -68,13 +68,17 @@ namespace midaTra.Tests
 				tipo.GetField("v_appSettings", Privado).SetValue(null, new AppSettingsReader());
 		}
 
-		/// <summary>Starts the service, waits until pronto holds (at most 30 s) and stops it.</summary>
-		protected static void Executa(Func<bool> pronto)
+		/// <summary>
+		/// Starts the service, runs aoIniciar, waits until pronto holds (at most 30 s) and stops it.
+		/// </summary>
+		protected static void Executa(Func<bool> pronto, Action aoIniciar = null)
 		{
 			NFeService servico = new NFeService();
 			servico.Start(null);
 			try
 			{
+				if (aoIniciar != null)
+					aoIniciar();
 				Espera(pronto);
 			}
 			finally
