@@ -4,7 +4,6 @@
 # (./run.sh start). Logs go to $MIDATRA_RUN (default /tmp/midatra).
 set -euo pipefail
 cd "$(dirname "$0")"
-ROOT=$PWD
 export MIDATRA_RUN=${MIDATRA_RUN:-/tmp/midatra}
 export MONO_EVENTLOG_TYPE=local:$MIDATRA_RUN/eventlog
 mkdir -p "$MIDATRA_RUN"
@@ -22,6 +21,8 @@ for i in $(seq 50); do grep -q ouvindo "$MIDATRA_RUN/lormeRoNFe.log" && break; s
 
 case "${1:-}" in
   test)
+    export MONO_EVENTLOG_TYPE=local:$MIDATRA_RUN/eventlog-tests
+    rm -rf "$MIDATRA_RUN/eventlog-tests"
     dotnet test tests/midaTra.Tests --no-build -nologo ;;
   start)
     cd src/bin/Debug/net48
