@@ -35,7 +35,6 @@ namespace midaTra.Tests
 			Define("Tempo", "1");
 			Directory.SetCurrentDirectory(Base);
 			Directory.CreateDirectory("entrada");
-			Directory.CreateDirectory("processado");
 			foreach (string tabela in new[] { "QueryDadosNfe", "ItensNfe", "EmailsNfe", "IDENTIFICACAONFE", "DADOSCANCELAMENTO" })
 				Sql("DELETE FROM PUB." + tabela);
 			if (!EventLog.SourceExists("midaTra"))
