@@ -156,8 +156,9 @@ namespace lormeRoNFe
 					StringBuilder itens = new StringBuilder();
 					foreach (XmlNode prod in infNFe.SelectNodes("nfe:det/nfe:prod", ns))
 						itens.Append(Valor(prod, ns, "nfe:cProd") + " x " + Valor(prod, ns, "nfe:qCom") + ";");
-					prePedidos[empresa + "|" + Chave(infNFe)] = itens.ToString();
-					linha = "empresa=" + empresa + " chave=" + Chave(infNFe) + " itens=" + itens;
+					string chave = Chave(infNFe);
+					prePedidos[empresa + "|" + chave] = itens.ToString();
+					linha = "empresa=" + empresa + " chave=" + chave + " itens=" + itens;
 					return null;
 			}
 			throw new Exception("Método desconhecido: " + metodo);
