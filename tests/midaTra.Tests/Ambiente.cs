@@ -24,7 +24,7 @@ namespace midaTra.Tests
 		static readonly KeyValueConfigurationCollection settings = Settings();
 		static readonly Dictionary<string, string> originais = settings.AllKeys.ToDictionary(k => k, k => settings[k].Value);
 		protected static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
-		protected const string SenhaCertificado = "TqR7Y+fo/bBx1yJKkk2HWQ==";
+		const string SenhaCertificado = "TqR7Y+fo/bBx1yJKkk2HWQ==";
 		protected readonly lormeRoNFe.lormeRoNFe ws = new lormeRoNFe.lormeRoNFe();
 		readonly int inicioLog, inicioStub;
 
@@ -65,6 +65,14 @@ namespace midaTra.Tests
 			settings["lormero.midaTra." + chave].Value = valor;
 			foreach (Type tipo in new[] { typeof(NFeWorkerThread), typeof(Query) })
 				tipo.GetField("v_appSettings", Privado).SetValue(null, new AppSettingsReader());
+		}
+
+		/// <summary>Signs with the test certificate and its encrypted password.</summary>
+		protected static void Assina()
+		{
+			Define("Assinatura.AssinaAutomaticamente", "true");
+			Define("Assinatura.ArquivoDigital", Path.Combine(Base, "certificado.pfx"));
+			Define("Assinatura.Codigo", SenhaCertificado);
 		}
 
 		/// <summary>

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace midaTra.Tests
@@ -9,13 +8,6 @@ namespace midaTra.Tests
 		{
 			ws.IncluirNotaFiscalEletronicaNaoAssinada(empresa, NotaXml(1, numero), "");
 			InsereNota(1, numero, statusNf: "CAN");
-		}
-
-		static void Assina()
-		{
-			Define("Assinatura.AssinaAutomaticamente", "true");
-			Define("Assinatura.ArquivoDigital", Path.Combine(Base, "certificado.pfx"));
-			Define("Assinatura.Codigo", SenhaCertificado);
 		}
 
 		[Fact]

@@ -62,7 +62,7 @@ namespace midaTra.Tests
 
 			Executa(() => Status(201) == "PEND_ELTALIO" && Status(202) == "PEND_ELTALIO");
 
-			XmlElement nota = Enviada(201);
+			XmlElement nota = Enviada(201), outra = Enviada(202);
 			string chave = nota.GetAttribute("Id").Substring(3);
 			Assert.Matches("^35261212345678000195550010000002011[0-9]{9}$", chave);
 			Assert.Equal(DigitoVerificador(chave.Substring(0, 43)), chave.Substring(43));
@@ -70,7 +70,7 @@ namespace midaTra.Tests
 			Assert.Equal(chave.Substring(35, 8), Textos(nota, "nfe:ide/nfe:cNF").Single());
 
 			Assert.Equal(new[] { "P201-1", "P201-2" }, Textos(nota, "nfe:det/nfe:prod/nfe:cProd"));
-			Assert.Equal(new[] { "P202-1" }, Textos(Enviada(202), "nfe:det/nfe:prod/nfe:cProd"));
+			Assert.Equal(new[] { "P202-1" }, Textos(outra, "nfe:det/nfe:prod/nfe:cProd"));
 			Assert.Contains(Stub(), l => l.Contains(chave) && l.EndsWith("emails=compras@cliente.com;"));
 
 			Assert.Equal(new[] { "41", "00" }, Textos(nota, "nfe:det/nfe:imposto/nfe:ICMS/*[1]/nfe:CST"));
@@ -78,9 +78,9 @@ namespace midaTra.Tests
 			Assert.Equal(new[] { "IPITrib", "IPINT" }, nota.SelectNodes("nfe:det/nfe:imposto/nfe:IPI/*[2]", ns).Cast<XmlNode>().Select(n => n.LocalName));
 			Assert.Equal(new[] { "PISNT", "PISAliq" }, nota.SelectNodes("nfe:det/nfe:imposto/nfe:PIS/*", ns).Cast<XmlNode>().Select(n => n.LocalName));
 			Assert.Equal(new[] { "COFINSAliq", "COFINSAliq" }, nota.SelectNodes("nfe:det/nfe:imposto/nfe:COFINS/*", ns).Cast<XmlNode>().Select(n => n.LocalName));
-			Assert.Equal(new[] { "ICMS90", "IPITrib", "PISOutr", "COFINSOutr" }, Enviada(202).SelectNodes("nfe:det/nfe:imposto/*/*[last()]", ns).Cast<XmlNode>().Select(n => n.LocalName));
+			Assert.Equal(new[] { "ICMS90", "IPITrib", "PISOutr", "COFINSOutr" }, outra.SelectNodes("nfe:det/nfe:imposto/*/*[last()]", ns).Cast<XmlNode>().Select(n => n.LocalName));
 
-			Assert.Contains("<infAdProd><![CDATA[Entrega urgente]]></infAdProd>", ws.ConsultaSerieNFe(1, 201, false, 1));
+			Assert.Contains("<infAdProd><![CDATA[Entrega urgente]]></infAdProd>", nota.OuterXml);
 			Assert.Single(nota.SelectNodes("nfe:det/nfe:infAdProd", ns).Cast<XmlNode>());
 			Assert.Empty(nota.SelectNodes("nfe:infAdic/nfe:infCpl", ns).Cast<XmlNode>());
 
@@ -137,9 +137,7 @@ namespace midaTra.Tests
 		[Fact]
 		public void AssinaANotaComOCertificado()
 		{
-			Define("Assinatura.AssinaAutomaticamente", "true");
-			Define("Assinatura.ArquivoDigital", Path.Combine(Base, "certificado.pfx"));
-			Define("Assinatura.Codigo", SenhaCertificado);
+			Assina();
 			InsereNotaComItem(501);
 
 			Executa(() => Status(501) == "PEND_ELTALIO");
