@@ -24,6 +24,7 @@ namespace midaTra.Tests
 		static readonly KeyValueConfigurationCollection settings = Settings();
 		static readonly Dictionary<string, string> originais = settings.AllKeys.ToDictionary(k => k, k => settings[k].Value);
 		protected static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
+		static readonly object travaLog = typeof(EventLog).Assembly.GetType("System.Diagnostics.LocalFileEventLog").GetField("lockObject", Privado).GetValue(null);
 		const string SenhaCertificado = "TqR7Y+fo/bBx1yJKkk2HWQ==";
 		protected readonly lormeRoNFe.lormeRoNFe ws = new lormeRoNFe.lormeRoNFe();
 		readonly int inicioLog, inicioStub;
@@ -101,9 +102,14 @@ namespace midaTra.Tests
 				Thread.Sleep(100);
 		}
 
+		/// <summary>
+		/// Mono's local event log writes each entry to a file of its own while it holds a lock:
+		/// the entries are read holding it, so none is read while a worker is still writing it.
+		/// </summary>
 		protected IEnumerable<EventLogEntry> Log()
 		{
-			return new EventLog("Application").Entries.Cast<EventLogEntry>().Skip(inicioLog).ToList();
+			lock (travaLog)
+				return new EventLog("Application").Entries.Cast<EventLogEntry>().Skip(inicioLog).ToList();
 		}
 
 		protected bool Logou(string texto)
