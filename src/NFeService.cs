@@ -350,8 +350,8 @@ namespace midaTra
             }
         }
         /// <summary>
-        /// One shared event signals every worker to end. Only m_thNFe is waited on, and only when
-        /// it was started.
+        /// One shared event signals every worker to end. Each worker that was started is waited
+        /// on before the connections are closed.
         /// </summary>
         protected override void OnStop()
         {
@@ -367,6 +367,8 @@ namespace midaTra
                     // espera finalizar thread
                     if (m_thNFe.ThreadState != System.Threading.ThreadState.Unstarted)
                         m_thNFe.Join();
+                    if (m_thCancelaNota.ThreadState != System.Threading.ThreadState.Unstarted)
+                        m_thCancelaNota.Join();
                 }
 
 

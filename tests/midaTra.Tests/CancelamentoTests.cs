@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace midaTra.Tests
@@ -57,6 +58,17 @@ namespace midaTra.Tests
 
 			Assert.Equal("PEND_ELTALIO", Status(1300));
 			Assert.Equal("PEND_LORMERO", Status(1301));
+		}
+
+		[Fact]
+		public void ParadaEsperaOCancelamentoEmAndamento()
+		{
+			Define("ConsultaCancelamento", "SELECT SERIE, NUMERO_NOTA, JUSTIFICATIVA, SLEEP(2) AS ESPERA FROM PUB.QueryDadosNfe WHERE STATUS_TRANSACAO = 'PEND_LORMERO' AND STATUS_NF = 'CAN'");
+			NotaEnviadaParaCancelar(1501);
+
+			Executa(() => Convert.ToInt64(Consulta("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE INFO LIKE 'SELECT SERIE, NUMERO_NOTA, JUSTIFICATIVA, SLEEP%'")) > 0);
+
+			Assert.Equal("PEND_ELTALIO", Status(1501));
 		}
 
 		[Fact]
