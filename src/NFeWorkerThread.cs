@@ -127,9 +127,8 @@ namespace midaTra
                     }
                     catch (Exception ex)
                     {
-                        // If any query fails, the error is logged and the loop is exited, so this
-                        // thread stops until the service restarts. The outer catch does not apply
-                        // here.
+                        // If any query fails, the error is logged and the pass ends; the next pass
+                        // runs the queries again. The outer catch does not apply here.
                         if (! System.Diagnostics.EventLog.SourceExists("midaTra"))
                             System.Diagnostics.EventLog.CreateEventSource("midaTra", "Application");
 
@@ -137,7 +136,7 @@ namespace midaTra
                         log.Source = "midaTra";
                         log.WriteEntry(ex.Message);
                         Console.Write(ex.Message);
-                        break;
+                        continue;
                     }
 
                     //limite de notas a serem processadas em cada passagem

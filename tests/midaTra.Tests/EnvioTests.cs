@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -167,13 +168,20 @@ namespace midaTra.Tests
 		}
 
 		[Fact]
-		public void ConsultaQueFalhaELogada()
+		public void ConsultaQueFalhaELogadaEAProximaPassagemEnvia()
 		{
+			object consultaEmails = new AppSettingsReader().GetValue("lormero.midaTra.ConsultaEmails", typeof(string));
 			Define("ConsultaEmails", "SELECT EMAIL FROM PUB.TabelaQueNaoExiste");
+			InsereNotaComItem(801);
 
-			Executa(() => Logou("Falha no serviço executando query"));
+			Executa(() => Status(801) == "PEND_ELTALIO", () =>
+			{
+				Espera(() => Logou("Falha no serviço executando query"));
+				Define("ConsultaEmails", (string)consultaEmails);
+			});
 
 			Assert.True(Logou("TabelaQueNaoExiste"));
+			Assert.Equal("PEND_ELTALIO", Status(801));
 		}
 
 		[Fact]
