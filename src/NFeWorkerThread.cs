@@ -340,11 +340,8 @@ namespace midaTra
                                     // what the signature references, so the Id must be written
                                     // before signing.
                                     strAssinadaXML = myAss.Assinar(strNFeXML, "infCanc", myCert);
+                                    // The row is marked only when the service accepts the cancel.
                                     gravaRetorno = lormeRoCancel.CancelarNotaFiscalEletronicaAssinada(Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int))), strAssinadaXML, Convert.ToInt32(strNumeroNF), Convert.ToInt32(strNumeroSerie));
-                                    // gravaRetorno is set to true even when the service call
-                                    // returns false, so the database is marked after any call that
-                                    // does not throw.
-                                    gravaRetorno = true;
                                 }
                                 catch (Exception ex)
                                 {
@@ -485,7 +482,6 @@ namespace midaTra
                                     strNFeXML = stringwriter.ToString();
                                     strAssinadaXML = myAss.Assinar(strNFeXML, "infCanc", myCert);
                                     gravaRetorno = lormeRoCancel.CancelarNotaFiscalEletronicaAssinada(Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int))), strAssinadaXML, Convert.ToInt32(strNumeroNF), Convert.ToInt32(strNumeroSerie));
-                                    gravaRetorno = true;
                                 }
                                 catch (Exception ex)
                                 {

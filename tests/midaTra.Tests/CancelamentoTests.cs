@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 
 namespace midaTra.Tests
@@ -46,7 +47,7 @@ namespace midaTra.Tests
 		}
 
 		[Fact]
-		public void NotaQueOWebServiceNaoTemELogadaEFicaPendente()
+		public void NotaQueOWebServiceNaoTemOuRecusaFicaPendente()
 		{
 			InsereNota(1, 1301, statusNf: "CAN");
 			Executa(() => Logou("Falha no serviço registrando cancelamento NF: 1301"));
@@ -54,10 +55,14 @@ namespace midaTra.Tests
 
 			Assina();
 			NotaEnviadaParaCancelar(1300);
-			Executa(() => Status(1300) == "PEND_ELTALIO" && Logou("Falha no serviço assinando Cancelamento da NF eltrônica"));
+			NotaEnviadaParaCancelar(1302);
+			ws.CancelarNotaFiscalEletronicaNaoAssinada(1, 1302, "Ja cancelada", 1, 1);
+			Executa(() => Status(1300) == "PEND_ELTALIO" && Logou("Falha no serviço assinando Cancelamento da NF eltrônica") && Stub().Any(l => l.StartsWith("CancelarNotaFiscalEletronicaAssinada 1|1|1302")));
 
 			Assert.Equal("PEND_ELTALIO", Status(1300));
 			Assert.Equal("PEND_LORMERO", Status(1301));
+			Assert.Contains(Stub(), l => l.StartsWith("CancelarNotaFiscalEletronicaAssinada 1|1|1302") && l.EndsWith("cancelada=False"));
+			Assert.Equal("PEND_LORMERO", Status(1302));
 		}
 
 		[Fact]
