@@ -1093,8 +1093,9 @@ namespace midaTra
 
         /// <summary>
         /// This maps accented Portuguese letters to plain ASCII and removes tabs and line breaks.
-        /// For companies other than 10007 it strips the &amp; characters. For 10007 every &amp; is
-        /// escaped as &amp;amp;, including one that was already an entity.
+        /// For companies other than 10007 it strips the &amp; characters and keeps the other
+        /// entities. For 10007 every &amp; is escaped as &amp;amp;, including one that was
+        /// already an entity.
         /// </summary>
         private static string RetiraEspeciais(string Campo)
         {
@@ -1111,9 +1112,10 @@ namespace midaTra
             int empresa = Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int)));
             if (empresa != 10007)
             {
-                // The &amp; entity goes first, then any stray &.
+                // The &amp; entity goes first, then any stray & that starts no other entity, so
+                // escaped characters such as &lt; stay as they are.
                 Campo = Campo.Replace("&amp;", "");
-                Campo = Campo.Replace("&", "");
+                Campo = System.Text.RegularExpressions.Regex.Replace(Campo, "&(?!(lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "");
             }
             else
                 Campo = Campo.Replace("&", "&amp;");

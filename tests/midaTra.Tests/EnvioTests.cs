@@ -54,7 +54,7 @@ namespace midaTra.Tests
 		[Fact]
 		public void MontaANotaComChaveItensEmailsEGruposDoCST()
 		{
-			InsereNota(1, 201, destNome: "Lampadas & Cia");
+			InsereNota(1, 201, destNome: "Lampadas & Cia <Filial>");
 			InsereItem(1, 201, 1, "41,50,07,02", "Entrega urgente");
 			InsereItem(1, 201, 2, "00,53,01,01", null);
 			InsereNota(1, 202);
@@ -86,7 +86,7 @@ namespace midaTra.Tests
 			Assert.Empty(nota.SelectNodes("nfe:infAdic/nfe:infCpl", ns).Cast<XmlNode>());
 
 			Assert.Equal(new[] { "Campinas" }, Textos(nota, "nfe:emit/nfe:enderEmit/nfe:xMun"));
-			Assert.Equal(new[] { "Lampadas  Cia" }, Textos(nota, "nfe:dest/nfe:xNome"));
+			Assert.Equal(new[] { "Lampadas  Cia <Filial>" }, Textos(nota, "nfe:dest/nfe:xNome"));
 		}
 
 		static string DigitoVerificador(string chave)
