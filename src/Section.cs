@@ -162,12 +162,12 @@ namespace midaTra
 				observacao = "";
 				//Verifica se o caption procurado é tag ou propriedade
 				tag = true;
-				// A caption directly preceded by a quote is an attribute value; otherwise, or when
-				// not found, it is treated as a tag. IndexOf > 0 also treats a caption at position
-				// zero as a tag.
+				// A caption that stands as a whole quoted value is an attribute value; otherwise, or
+				// when not found, it is treated as a tag. IndexOf > 0 also treats a caption at
+				// position zero as a tag.
 				if (strXML.IndexOf(objCol.Caption) > 0)
 				{
-					if (strXML.Substring(strXML.IndexOf(objCol.Caption) - 1, 1) == "\"")
+					if (strXML.IndexOf("\"" + objCol.Caption + "\"") >= 0)
 						tag = false;
 					else
 						tag = true;
@@ -269,7 +269,7 @@ namespace midaTra
 					strAux += m_strKeys[i];
 					strAux += " = '";
 					//Trata as datas para a consulta de acordo com valores SQL.
-					if (typeof(DateTime) == objLinha[m_strKeys[i].Trim()].GetType()) strAux += Convert.ToDateTime(objLinha[m_strKeys[i]]).ToString("yyyy-MM-dd HH:mm:ss");
+					if (typeof(DateTime) == objLinha[m_strKeys[i].Trim()].GetType()) strAux += Convert.ToDateTime(objLinha[m_strKeys[i].Trim()]).ToString("yyyy-MM-dd HH:mm:ss");
 					else strAux += objLinha[m_strKeys[i].Trim()].ToString().Replace("'", "''");
 					strAux += "' AND ";
 				}
@@ -452,8 +452,9 @@ namespace midaTra
 			return strEmails;
 		}
 		/// <summary>
-		/// For a tag, removes from the "&lt;" before the caption through the next "&gt;"; for an
-		/// attribute, removes the attribute name and quoted value back to the preceding space.
+		/// For a tag, removes from the "&lt;" before the caption, found as a whole tag text or in
+		/// braces, through the next "&gt;"; for an attribute, removes the attribute name and the
+		/// quoted value that is the caption back to the preceding space.
 		/// </summary>
 		private string RetiraValor(string strXML, DataColumn objColuna, bool blnTag)
 		{
@@ -464,8 +465,9 @@ namespace midaTra
 			{
 				//Captura posição do caption na string que possuí o XML inteiro
 				// caso não seja encontrado, retornar o próprio valor
-				intIndice = strXML.IndexOf(objColuna.Caption);
-				if (-1 == intIndice) return strXML;
+				string strMarca = strXML.IndexOf(">" + objColuna.Caption + "<") >= 0 ? ">" + objColuna.Caption + "<" : "{" + objColuna.Caption + "}";
+				intIndice = strXML.IndexOf(strMarca) + 1;
+				if (0 == intIndice) return strXML;
 
 				//Captura a string do caption até o fim do XML
 				strAux = strXML.Substring(intIndice, strXML.Length - intIndice);
@@ -473,7 +475,7 @@ namespace midaTra
 				intIndice = strAux.IndexOf(">") +1;
 				strAux = strAux.Substring(intIndice, strAux.Length - intIndice );
 				//Por fim capturar a string que possui o XML inteiro mais uma vez
-				intIndice = strXML.IndexOf(objColuna.Caption);
+				intIndice = strXML.IndexOf(strMarca) + 1;
 				//Captura a string do início do XML até a posição do caption e sobe mais uma casa para remover o caption inteiro
 				strXML = strXML.Substring(0, intIndice);
 				strXML = strXML.Substring(0, strXML.LastIndexOf("<"));
@@ -481,12 +483,12 @@ namespace midaTra
 			}
 			else
 			{
-				intIndice = strXML.IndexOf(objColuna.Caption);
-				if (-1 == intIndice) return strXML;
+				intIndice = strXML.IndexOf("\"" + objColuna.Caption + "\"") + 1;
+				if (0 == intIndice) return strXML;
 				strAux = strXML.Substring(intIndice, strXML.Length - intIndice);
 				intIndice = strAux.IndexOf("\"") + 1;
 				strAux = strAux.Substring(intIndice, strAux.Length - intIndice);
-				intIndice = strXML.IndexOf(objColuna.Caption);
+				intIndice = strXML.IndexOf("\"" + objColuna.Caption + "\"") + 1;
 				strXML = strXML.Substring(0, intIndice);
 				strXML = strXML.Substring(0, strXML.LastIndexOf("\""));
 				string strAux2 = strXML;

@@ -102,6 +102,28 @@ namespace midaTra.Tests
 		}
 
 		[Fact]
+		public void LigaOsItensPorChaveDeDataComEspacosETiraATagDaColunaNula()
+		{
+			string pasta = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "midatra-modelo-" + Guid.NewGuid())).FullName + "/";
+			File.WriteAllText(pasta + "OutputFormats.xml", File.ReadAllText(Path.Combine(Base, "OutputFormats.xml"))
+				.Replace("Query=\"Notas\" Key=\"SERIE,NUMERO_NOTA\"", "Query=\"Notas\" Key=\"SERIE, NUMERO_NOTA, EMISSAO\"")
+				.Replace("OBSERVACOES FROM", "OBSERVACOES, DATA_EMISSAO AS EMISSAO FROM")
+				.Replace("i.INFO_ADICIONAL FROM", "i.INFO_ADICIONAL, n.DATA_EMISSAO AS EMISSAO FROM")
+				.Replace("i.CFOP,", "NULL AS CFOP,"));
+			Define("AplicationPath", pasta);
+			Define("ConsultaEmails", new AppSettingsReader().GetValue("lormero.midaTra.ConsultaEmails", typeof(string)).ToString().Replace("e.EMAIL FROM", "e.EMAIL, n.DATA_EMISSAO AS EMISSAO FROM"));
+			InsereNotaComItem(901);
+
+			Executa(() => Status(901) == "PEND_ELTALIO");
+
+			Assert.Equal("PEND_ELTALIO", Status(901));
+			XmlElement nota = Enviada(901);
+			Assert.Equal(new[] { "P901-1" }, Textos(nota, "nfe:det/nfe:prod/nfe:cProd"));
+			Assert.Equal(new[] { "Produto" }, Textos(nota, "nfe:det/nfe:prod/nfe:xProd"));
+			Assert.Empty(nota.SelectNodes("nfe:det/nfe:prod/nfe:CFOP", ns).Cast<XmlNode>());
+		}
+
+		[Fact]
 		public void UnitarioEnviaUmaNotaPorPassagemEPulaAQueOWebServiceJaTem()
 		{
 			Define("CarregaUnitario", "true");
