@@ -243,7 +243,7 @@ namespace midaTra
 						strXML = strXML.Replace(string.Format(">{0}<", "{" + objCol.Caption + "}"), string.Format(">{0}<", objXMLNode.InnerXml ));
 						strXML = strXML.Replace("{" + objCol.Caption + "}", objXMLNode.InnerXml);
 						//Troca os valores no xml original que estão dentro de propriedades
-						strXML = strXML.Replace(string.Format("\"{0}\"", objCol.Caption), string.Format("\"{0}\"", objLinha[objCol])).Replace("|", "");
+						strXML = strXML.Replace(string.Format("\"{0}\"", objCol.Caption), string.Format("\"{0}\"", System.Security.SecurityElement.Escape(objLinha[objCol].ToString()))).Replace("|", "");
 					}
 					else
 					{
