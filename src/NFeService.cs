@@ -351,7 +351,7 @@ namespace midaTra
         }
         /// <summary>
         /// One shared event signals every worker to end. Each worker that was started is waited
-        /// on before the connections are closed.
+        /// on before the connections are closed. The watcher of the upload folder is disposed.
         /// </summary>
         protected override void OnStop()
         {
@@ -359,6 +359,9 @@ namespace midaTra
 
             try
             {
+                if (!(null == m_objMonitoradorArquivo))
+                    m_objMonitoradorArquivo.Dispose();
+
                 if (!(null == m_thNFe))
                 {
                     // Indica final de thread
