@@ -385,6 +385,7 @@ namespace midaTra
                                     cmd = new OdbcCommand(strUpdate, transporte.OdbcDbConnection);
                                     cmd.Parameters.AddWithValue("?", strNumeroNF);
                                     cmd.ExecuteNonQuery();
+                                    cmd.Dispose();
                                 }
                             }
                             catch (Exception ex)
@@ -520,6 +521,7 @@ namespace midaTra
                                     cmdDeFoxPro = new OleDbCommand(strUpdate, transporte.oleDbConnection);
                                     cmdDeFoxPro.Parameters.AddWithValue("?", strNumeroNF);
                                     cmdDeFoxPro.ExecuteNonQuery();
+                                    cmdDeFoxPro.Dispose();
                                 }
                             }
                             catch (Exception ex)
@@ -546,11 +548,12 @@ namespace midaTra
                 }
                 finally
                 {
-                    // Only the ODBC objects are disposed here. The OLE DB command and adapter from
-                    // that branch are replaced on each pass.
+                    // The ODBC and the OLE DB command and adapter are both disposed here.
                     if (dt != null) dt.Dispose();
                     if (adap != null) adap.Dispose();
                     if (comm != null) comm.Dispose();
+                    if (adapDeFoxPro != null) adapDeFoxPro.Dispose();
+                    if (commDeFoxPro != null) commDeFoxPro.Dispose();
                 }
             }
         }
