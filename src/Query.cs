@@ -101,6 +101,13 @@ namespace midaTra
 				// stack trace; the full text is in the event log.
 				throw new Exception (ex.Message);
 			}
+			finally
+			{
+				if (objOdbcAdap != null) objOdbcAdap.Dispose();
+				if (objOdbcCommand != null) objOdbcCommand.Dispose();
+				if (objOleAdap != null) objOleAdap.Dispose();
+				if (objOleCommand != null) objOleCommand.Dispose();
+			}
 		}
 	}
 }
