@@ -1097,8 +1097,7 @@ namespace midaTra
         /// <summary>
         /// This maps accented Portuguese letters to plain ASCII and removes tabs and line breaks.
         /// For companies other than 10007 it strips the &amp; characters and keeps the other
-        /// entities. For 10007 every &amp; is escaped as &amp;amp;, including one that was
-        /// already an entity.
+        /// entities. For 10007 every &amp; that starts no entity is escaped as &amp;amp;.
         /// </summary>
         private static string RetiraEspeciais(string Campo)
         {
@@ -1121,7 +1120,7 @@ namespace midaTra
                 Campo = System.Text.RegularExpressions.Regex.Replace(Campo, "&(?!(lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "");
             }
             else
-                Campo = Campo.Replace("&", "&amp;");
+                Campo = System.Text.RegularExpressions.Regex.Replace(Campo, "&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;");
 
             return Campo;
         }

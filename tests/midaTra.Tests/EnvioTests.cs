@@ -211,12 +211,14 @@ namespace midaTra.Tests
 		{
 			Define("CodigoEmpresa", "10007");
 			Sql("INSERT INTO PUB.IDENTIFICACAONFE (NUMERONF) VALUES (701)");
-			InsereNotaComItem(701);
+			InsereNota(1, 701, destNome: "Lampadas & Cia");
+			InsereItem(1, 701, 1, "00,50,01,01", null);
 
 			Executa(() => "OK".Equals(Consulta("SELECT RETORNONF FROM PUB.IDENTIFICACAONFE WHERE NUMERONF = 701")));
 
 			Assert.Equal("PEND_CLIENTE", Consulta("SELECT SITUACAONF FROM PUB.IDENTIFICACAONFE WHERE NUMERONF = 701"));
 			Assert.StartsWith("100|", ws.RetornoSituacaoNF(10007, 701, false, 1));
+			Assert.Equal(new[] { "Lampadas & Cia" }, Textos(Enviada(701, 10007), "nfe:dest/nfe:xNome"));
 		}
 	}
 }
