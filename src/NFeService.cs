@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.IO;
 using System.Threading;
 using System.Diagnostics;
 using System.ServiceProcess;
-using System.IO;
 using midaTra.lormeRoNFe;
 
 namespace midaTra
@@ -76,7 +74,7 @@ namespace midaTra
                             {
                                 try
                                 {
-                                    objXMLDocument.Load(arrayNFePasta[i].ToString());
+                                    objXMLDocument.Load(arrayNFePasta[i]);
 
                                     System.Xml.XPath.XPathNavigator objXPath = objXMLDocument.CreateNavigator();
                                     System.Xml.XmlNamespaceManager objNamespace = new System.Xml.XmlNamespaceManager(objXPath.NameTable);
@@ -127,7 +125,7 @@ namespace midaTra
 
                                         if (ExcluiArquivo)
                                         {
-                                            File.Delete(arrayNFePasta[i].ToString());
+                                            File.Delete(arrayNFePasta[i]);
                                         }
                                         else
                                         {
@@ -138,8 +136,8 @@ namespace midaTra
                                             // already exists. The invoice has then already been
                                             // loaded, but the file stays and is loaded again on
                                             // the next start.
-                                            File.Move(arrayNFePasta[i].ToString(), objRead.GetValue("lormero.midaTra.UpLoad.Path.Processado", typeof(string)).ToString()
-                                                                                                                                                             + arrayNFePasta[i].ToString().Replace(objRead.GetValue("lormero.midaTra.UpLoad.Path", typeof(string)).ToString(), ""));
+                                            File.Move(arrayNFePasta[i], objRead.GetValue("lormero.midaTra.UpLoad.Path.Processado", typeof(string)).ToString()
+                                                                                                                                                             + arrayNFePasta[i].Replace(objRead.GetValue("lormero.midaTra.UpLoad.Path", typeof(string)).ToString(), ""));
                                         }
                                     }
                                 }
@@ -152,7 +150,7 @@ namespace midaTra
                                         EventLog.CreateEventSource(objRead.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString(), "Application");
                                     EventLog MyLog = new EventLog();
                                     MyLog.Source = objRead.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-                                    MyLog.WriteEntry("Falha no serviço ao INICIAR. Carregando de NF eletrônica com NF de entrada. Arquivo: " + arrayNFePasta[i].ToString() + " descrição do erro: " + objErro.ToString(), EventLogEntryType.Error);
+                                    MyLog.WriteEntry("Falha no serviço ao INICIAR. Carregando de NF eletrônica com NF de entrada. Arquivo: " + arrayNFePasta[i] + " descrição do erro: " + objErro.ToString(), EventLogEntryType.Error);
                                 }
                             }
                         }
