@@ -1,7 +1,5 @@
 using System.ServiceProcess;
 using System.Threading;
-using System.Configuration.Install;
-using System.Configuration;
 
 
 namespace midaTra
@@ -14,8 +12,6 @@ namespace midaTra
 		/// </summary>
 		static private void Main ()
 		{
-			AppSettingsReader settingsReader = new AppSettingsReader ();
-
 			NFeService obj = new NFeService();
 			obj.Start (null);
             Thread.Sleep (600000); //contador de 10min
