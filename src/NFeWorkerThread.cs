@@ -32,7 +32,7 @@ namespace midaTra
             Dictionary<String, Query> queries = null;
             Dictionary<String, Section> sections = null;
             Query queryEmail = null;
-            Query category = null;
+            Query query = null;
             XPathDocument doc = new XPathDocument(v_appSettings.GetValue("lormero.midaTra.AplicationPath", typeof(string)).ToString() + "OutputFormats.xml");
             XPathNavigator nav = doc.CreateNavigator();
             XPathNodeIterator it = null;
@@ -62,8 +62,8 @@ namespace midaTra
 
                     while (it.MoveNext())
                     {
-                        category = new Query(it.Current.GetAttribute("Command", ""), transporte);
-                        queries.Add(it.Current.GetAttribute("Name", ""), category);
+                        query = new Query(it.Current.GetAttribute("Command", ""), transporte);
+                        queries.Add(it.Current.GetAttribute("Name", ""), query);
                     }
 
                     it = nav.Select("/NotaFiscal/Sections/Section");
@@ -84,7 +84,7 @@ namespace midaTra
                         if (strKey.Length == 0)
                             outputSection.Query = null;
                         else
-                            outputSection.Query = (Query)queries[strKey];
+                            outputSection.Query = queries[strKey];
 
                         // The body is the inner XML of the section's first child, so the template
                         // markup must be that child's content. The navigator then returns to the
@@ -101,10 +101,10 @@ namespace midaTra
                         // previous pass.
                         if (Convert.ToBoolean(it.Current.GetAttribute("Root", "")) == true)
                         {
-                            rootSection = (Section)outputSection;
+                            rootSection = outputSection;
                             strBody = rootSection.Body;
                             rootSection.QueryEmail = queryEmail;
-                            outputSection.RootSection = (Section)rootSection;
+                            outputSection.RootSection = rootSection;
                         }
                         else
                         {
@@ -113,7 +113,7 @@ namespace midaTra
                             // name a section that was already loaded.
                             if (strOuterSection.Length !=0)
                             {
-                                outputSection.RootSection = (Section)rootSection;
+                                outputSection.RootSection = rootSection;
                                 sections[strOuterSection].InnerSections.Add(name, outputSection);
                             }
                         }
@@ -278,7 +278,7 @@ namespace midaTra
                                     midaTra.AssinaturaDigital myAss = new AssinaturaDigital();
 
                                     //Monta o xml do cancelamento a ser assinado
-                                    strNFeXML = lormeRoCancel.ConsultaSerieNFe(Convert.ToInt32(empresa), Convert.ToInt32(strNumeroNF), false, Convert.ToInt32(strNumeroSerie));
+                                    strNFeXML = lormeRoCancel.ConsultaSerieNFe(empresa, Convert.ToInt32(strNumeroNF), false, Convert.ToInt32(strNumeroSerie));
 
                                     XmlDocument doc = new XmlDocument();
                                     doc.LoadXml(strNFeXML);
@@ -347,7 +347,7 @@ namespace midaTra
                                 {
                                     // The infCpl empty-string schema error is skipped without
                                     // logging. gravaRetorno stays false for this row.
-                                    if (ex.Message.ToString().IndexOf("infCpl' element is") > 0 && ex.Message.ToString().IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
+                                    if (ex.Message.IndexOf("infCpl' element is") > 0 && ex.Message.IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
                                         Console.Write("");
                                     else
                                     {
@@ -431,7 +431,7 @@ namespace midaTra
                                     midaTra.AssinaturaDigital myAss = new AssinaturaDigital();
 
                                     //Monta o xml do cancelamento a ser assinado
-                                    strNFeXML = lormeRoCancel.ConsultaSerieNFe(Convert.ToInt32(empresa), Convert.ToInt32(strNumeroNF), false, Convert.ToInt32(strNumeroSerie));
+                                    strNFeXML = lormeRoCancel.ConsultaSerieNFe(empresa, Convert.ToInt32(strNumeroNF), false, Convert.ToInt32(strNumeroSerie));
 
                                     XmlDocument doc = new XmlDocument();
                                     doc.LoadXml(strNFeXML);
@@ -486,7 +486,7 @@ namespace midaTra
                                 }
                                 catch (Exception ex)
                                 {
-                                    if (ex.Message.ToString().IndexOf("infCpl' element is") > 0 && ex.Message.ToString().IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
+                                    if (ex.Message.IndexOf("infCpl' element is") > 0 && ex.Message.IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
                                         Console.Write("");
                                     else
                                     {
@@ -894,7 +894,7 @@ namespace midaTra
                     // logged, but only for companies 10005 and 10006. For every other company it
                     // is logged. In every case gravaRetorno stays false, so no status update is
                     // written.
-                    if (ex.Message.ToString().IndexOf("infCpl' element is") > 0 && ex.Message.ToString().IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
+                    if (ex.Message.IndexOf("infCpl' element is") > 0 && ex.Message.IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
                     {
                         if (Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int))) != 10005 && Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int))) != 10006) 
                         {
@@ -1000,7 +1000,7 @@ namespace midaTra
                 }
                 catch (Exception ex)
                 {
-                    if (ex.Message.ToString().IndexOf("infCpl' element is") > 0 && ex.Message.ToString().IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
+                    if (ex.Message.IndexOf("infCpl' element is") > 0 && ex.Message.IndexOf("The value '' is invalid according to its datatype 'String'") > 0)
                         Console.Write("");
                     else
                     {
