@@ -39,10 +39,8 @@ namespace midaTra
             Section outputSection = null;
             Section rootSection = null;
             String eMailDestinatarios = string.Empty;
-            String strToFile = string.Empty;
             String strNFeXML = string.Empty;
             String strBody = string.Empty;
-            String strConnectionString = GetConnectionString();
             String strKey = string.Empty;
             String strOuterSection = string.Empty;
 
@@ -307,7 +305,6 @@ namespace midaTra
                                     manager = new XmlNamespaceManager(nav.NameTable);
                                     manager.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
 
-                                    string cStat = "";
                                     // The authorization protocol number comes from the status
                                     // query sent to the web service, not from the local XML. If
                                     // the note has no infProt, Current is not on nProt and the
@@ -356,7 +353,6 @@ namespace midaTra
 
                                         System.Diagnostics.EventLog log = new System.Diagnostics.EventLog();
                                         log.Source = v_appSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-                                        string strToFile = DateTime.Now.Ticks.ToString();
                                         log.WriteEntry("Falha no serviço assinando Cancelamento da NF eltrônica: Descrição do erro: " + ex.ToString() + " NF eletrônica: " + strNumeroNF, EventLogEntryType.Error);
                                     }
                                 }
@@ -367,12 +363,7 @@ namespace midaTra
                                 if (gravaRetorno && Convert.ToBoolean(v_appSettings.GetValue("lormero.midaTra.GravaRetorno", typeof(string))))
                                 {
                                     String strUpdate = string.Empty;
-                                    String strMensagem = string.Empty;
                                     OdbcCommand cmd = null;
-                                    String strConnectionString = null;
-                                    string strErro = string.Empty;
-
-                                    strConnectionString = GetConnectionString();
 
                                     // For companies other than 10007, the update only touches rows
                                     // still PEND_LORMERO with STATUS_NF CAN, so running it again
@@ -395,7 +386,6 @@ namespace midaTra
 
                                 System.Diagnostics.EventLog log = new System.Diagnostics.EventLog();
                                 log.Source = v_appSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-                                string strToFile = DateTime.Now.Ticks.ToString();
                                 log.WriteEntry("Falha gravando retorno do processamento da NF-e NÃO Assinada: Descrição do erro: " + ex.ToString() + " NF eletrônica: ", EventLogEntryType.Error);
                             }
                         }
@@ -456,7 +446,6 @@ namespace midaTra
                                     manager = new XmlNamespaceManager(nav.NameTable);
                                     manager.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
 
-                                    string cStat = "";
                                     it = nav.Select("//nfe:retConsSitNFe/nfe:infProt/nfe:nProt", manager);
                                     it.MoveNext();
                                     nProt = it.Current.Value;
@@ -495,7 +484,6 @@ namespace midaTra
 
                                         System.Diagnostics.EventLog log = new System.Diagnostics.EventLog();
                                         log.Source = v_appSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-                                        string strToFile = DateTime.Now.Ticks.ToString();
                                         log.WriteEntry("Falha no serviço assinando Cancelamento da NF eltrônica: Descrição do erro: " + ex.ToString() + " NF eletrônica: " + strNumeroNF, EventLogEntryType.Error);
                                     }
                                 }
@@ -506,12 +494,7 @@ namespace midaTra
                                 if (gravaRetorno && Convert.ToBoolean(v_appSettings.GetValue("lormero.midaTra.GravaRetorno", typeof(string))))
                                 {
                                     String strUpdate = string.Empty;
-                                    String strMensagem = string.Empty;
-                                    String strConnectionString = null;
-                                    string strErro = string.Empty;
                                     OleDbCommand cmdDeFoxPro = null;
-
-                                    strConnectionString = GetConnectionString();
 
                                     if (Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int))) == 10007)
                                         strUpdate = "UPDATE DADOSCANCELAMENTO SET RETORNONF = 'OK', SITUACAONF = 'PEND_CLIENTE' WHERE NUMERONF = ?";
@@ -531,7 +514,6 @@ namespace midaTra
 
                                 System.Diagnostics.EventLog log = new System.Diagnostics.EventLog();
                                 log.Source = v_appSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-                                string strToFile = DateTime.Now.Ticks.ToString();
                                 log.WriteEntry("Falha gravando retorno do processamento da NF-e NÃO Assinada: Descrição do erro: " + ex.ToString() + " NF eletrônica: ", EventLogEntryType.Error);
                             }
                         }
@@ -928,18 +910,12 @@ namespace midaTra
 
                 try
                 {
-                    System.Configuration.AppSettingsReader myApp = new System.Configuration.AppSettingsReader();
                     if (gravaRetorno && Convert.ToBoolean(v_appSettings.GetValue("lormero.midaTra.GravaRetorno", typeof(string))))
                     {
                         String strEnvia = string.Empty;
-                        String strMensagem = string.Empty;
                         OdbcCommand cmd = null;
-                        String strConnectionString = null;
-                        string strErro = string.Empty;
                         OleDbCommand commDeFoxPro = null;
                         String[] parametros = null;
-
-                        strConnectionString = GetConnectionString();
 
                         // Company 10007 uses a separate table keyed only by the invoice number.
                         // Other companies update by series and number. The parameters are
@@ -979,7 +955,6 @@ namespace midaTra
 
                     System.Diagnostics.EventLog log = new System.Diagnostics.EventLog();
                     log.Source = v_appSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-                    strToFile = DateTime.Now.Ticks.ToString();
                     log.WriteEntry("Falha gravando retorno do processamento da NF-e NÃO Assinada: Descrição do erro: " + ex.ToString() + " NF eletrônica: ", EventLogEntryType.Error);
                 }
 
@@ -1041,18 +1016,12 @@ namespace midaTra
 
                 try
                 {
-                    System.Configuration.AppSettingsReader myApp = new System.Configuration.AppSettingsReader();
                     if (gravaRetorno && Convert.ToBoolean(v_appSettings.GetValue("lormero.midaTra.GravaRetorno", typeof(string))))
                     {
                         String strEnvia = string.Empty;
-                        String strMensagem = string.Empty;
                         OdbcCommand cmd = null;
-                        String strConnectionString = null;
-                        string strErro = string.Empty;
                         OleDbCommand commDeFoxPro = null;
                         String[] parametros = null;
-
-                        strConnectionString = GetConnectionString();
 
                         if (Convert.ToInt32(v_appSettings.GetValue("lormero.midaTra.CodigoEmpresa", typeof(int))) == 10007) 
                         {
@@ -1088,7 +1057,6 @@ namespace midaTra
 
                     System.Diagnostics.EventLog log = new System.Diagnostics.EventLog();
                     log.Source = v_appSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-                    strToFile = DateTime.Now.Ticks.ToString();
                     log.WriteEntry("Falha gravando retorno do processamento da NF-e assinada: Descrição do erro: " + ex.ToString() + " NF eletrônica: ", EventLogEntryType.Error);
                 }
             }
