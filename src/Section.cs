@@ -153,13 +153,13 @@ namespace midaTra
 			strXML = strXML.Replace(string.Format(">{0}<", "DIGITO_VERIFICADOR"), string.Format(">{0}<", m_objRootSection.DigitoVerificador));
 			strXML = strXML.Replace(string.Format("\"{0}\"", "ALEATORIO"), string.Format("\"{0}\"", m_objRootSection.NumeroAleatorio));
 			strXML = strXML.Replace(string.Format("\"{0}\"", "DIGITO_VERIFICADOR"), string.Format("\"{0}\"", m_objRootSection.DigitoVerificador));
-			string observacao;
+			string numeroNota;
 			bool tag;
 			
 			
 			foreach (DataColumn objCol in m_objQuery.Table.Columns)
 			{
-				observacao = "";
+				numeroNota = "";
 				//Verifica se o caption procurado é tag ou propriedade
 				tag = true;
 				// A caption that stands as a whole quoted value is an attribute value; otherwise, or
@@ -181,7 +181,7 @@ namespace midaTra
 					{
 						if (objSubCol.ColumnName == "NUMERO_NOTA")
 						{
-							observacao = objLinha[objSubCol].ToString();
+							numeroNota = objLinha[objSubCol].ToString();
 							break;
 						}
 					}
@@ -189,7 +189,7 @@ namespace midaTra
 					// empty string if no file exists for the invoice number.
 					if (Convert.ToBoolean(v_AppSettings.GetValue("lormero.midaTra.CarregaNF.CarregaOBSArquivo", typeof(Boolean))))
 					{						
-						string[] arquivoOBS = Directory.GetFiles(Convert.ToString(v_AppSettings.GetValue("lormero.midaTra.CarregaNF.PathObservacao", typeof(string))), observacao+"_obs.txt");
+						string[] arquivoOBS = Directory.GetFiles(Convert.ToString(v_AppSettings.GetValue("lormero.midaTra.CarregaNF.PathObservacao", typeof(string))), numeroNota+"_obs.txt");
 
 						string observacaoCompleta = "";
 						if (arquivoOBS.Length > 0)
@@ -208,13 +208,13 @@ namespace midaTra
 									EventLog.CreateEventSource(v_AppSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString(), "Application");
 								EventLog eLogReadArqOBS = new EventLog();
 								eLogReadArqOBS.Source = v_AppSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-								eLogReadArqOBS.WriteEntry("Falha abrindo arquivo de observações da NFe:" + exReadArqOBS.ToString()+" NF eletrônica: "+ observacao, EventLogEntryType.Error);
+								eLogReadArqOBS.WriteEntry("Falha abrindo arquivo de observações da NFe:" + exReadArqOBS.ToString()+" NF eletrônica: "+ numeroNota, EventLogEntryType.Error);
 							}
 							try
 							{
 								// The file is moved even if reading failed, so a failed read is
 								// not retried on the next run.
-								File.Move(arquivoOBS[0], Convert.ToString(v_AppSettings.GetValue("lormero.midaTra.CarregaNF.PathObservacao.Processado", typeof(string))) + "\\" + observacao+"_obs.txt");
+								File.Move(arquivoOBS[0], Convert.ToString(v_AppSettings.GetValue("lormero.midaTra.CarregaNF.PathObservacao.Processado", typeof(string))) + "\\" + numeroNota+"_obs.txt");
 							}
 							catch (Exception exMoveArqOBS)
 							{
@@ -222,7 +222,7 @@ namespace midaTra
 									EventLog.CreateEventSource(v_AppSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString(), "Application");
 								EventLog eLogMoveArqOBS = new EventLog();
 								eLogMoveArqOBS.Source = v_AppSettings.GetValue("lormero.midaTra.NomeSource", typeof(string)).ToString();
-								eLogMoveArqOBS.WriteEntry("Falha movendo arquivo de observação para processados: " + exMoveArqOBS.ToString() + " NF eletrônica: " + observacao, EventLogEntryType.Error);
+								eLogMoveArqOBS.WriteEntry("Falha movendo arquivo de observação para processados: " + exMoveArqOBS.ToString() + " NF eletrônica: " + numeroNota, EventLogEntryType.Error);
 							}
 						}
 						objLinha[objCol] = observacaoCompleta;
@@ -297,7 +297,7 @@ namespace midaTra
 				//eles são substituídos na tag nodo pai no final/abertura para não alterar o XML no momento da montagem
 				strXML = strXML.Replace(string.Format("</{0}>", objParIS.Value.ParentNode.Trim()), string.Format("{0}</{1}>", strAux, objParIS.Value.ParentNode.Trim()));
 			}
-			return strXML.ToString ();
+			return strXML;
 		}
 
 		/// <summary>
@@ -340,7 +340,7 @@ namespace midaTra
 				aleat = aleat.Substring(0, 3);
 
 			//Retorna numero caracteres
-			return    Convert.ToString(DateTime.Now.ToString("ss") + UFemp.ToString() + Convert.ToString("0" + Math.Sin(DateTime.Now.DayOfYear).ToString()).Substring(0, 2) + aleat).Replace("-", "5");
+			return (DateTime.Now.ToString("ss") + UFemp.ToString() + ("0" + Math.Sin(DateTime.Now.DayOfYear).ToString()).Substring(0, 2) + aleat).Replace("-", "5");
 		}
 		protected string RetornaCodUF(string UF)
 		{
